@@ -341,7 +341,7 @@ namespace PeakFogDistance
 
                 double remaining = Math.Max(0d, handler.maxWaitTime - handler.currentWaitTime);
                 HazardPhase waitingPhase = handler.PlayersAreResting
-                    ? HazardPhase.ExternallyPaused
+                    ? HazardPhase.Paused
                     : HazardPhase.Countdown;
                 return new HazardState(
                     HazardKind.Fog,
@@ -643,7 +643,7 @@ namespace PeakFogDistance
                 // Speed comes from the height left over the travel time left; with 200 units left
                 // and 40 seconds left the surface rises at 5 per second.
                 HazardPhase waitingPhase = HazardMath.CountdownPaused(hazardKind, readyToStart)
-                    ? HazardPhase.ExternallyPaused
+                    ? HazardPhase.Paused
                     : HazardPhase.Countdown;
 
                 return new HazardState(

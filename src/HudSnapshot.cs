@@ -11,7 +11,7 @@ public readonly struct HazardState
         HazardPhase phase,
         double clearanceMeters,
         bool isDanger,
-        double? seconds,
+        double? seconds = null,
         bool isHeating = false)
     {
         Kind = kind;
