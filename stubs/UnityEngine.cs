@@ -583,13 +583,16 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
 
-        /// <summary>The host's scene change: the active scene is unloaded, then the named one is loaded.</summary>
-        public static void LoadScene(string sceneName)
+        /// <summary>The host's scene load: a single load unloads the active scene first; an additive one does not.</summary>
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
-            sceneUnloaded?.Invoke(_active);
-            _active = new Scene { name = sceneName };
-            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
+            if (mode == LoadSceneMode.Single) sceneUnloaded?.Invoke(_active);
+            var scene = new Scene { name = sceneName };
+            if (mode == LoadSceneMode.Single) _active = scene;
+            sceneLoaded?.Invoke(scene, mode);
         }
+
+        public static void UnloadSceneAsync(string sceneName) => sceneUnloaded?.Invoke(new Scene { name = sceneName });
     }
 }
 

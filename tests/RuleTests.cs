@@ -1,4 +1,10 @@
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Peak;
 using PeakFogDistance;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.UI;
 
 // The engine stand-in's state is static and shared, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -68,5 +74,257 @@ public class HudPresenterTests
         Assert.Equal(("! FOG: INSIDE", "TO SAFETY: 2.5 m", HudTone.Warning), (inside.PrimaryText, inside.SecondaryText, inside.SecondaryTone));
         var danger = Fog(presenter, -2.5, danger: true);
         Assert.Equal(("FOG: DANGER", HudTone.Danger, HudTone.Danger), (danger.PrimaryText, danger.PrimaryTone, danger.SecondaryTone));
+    }
+}
+
+public class HazardMonitorTests
+{
+    private static HazardState Capture(HazardMonitor monitor) => monitor.Capture(10f).Hazard;
+
+    [Fact]
+    public void OnRisingSegmentsARisingFieldWinsOverOlderLavaOverSphereOverFlatFog()
+    {
+        using var scene = new Scene();
+        var field = scene.RisingField(RisingFieldType.Lava);
+        field.started = true;
+        var older = scene.Add<MovingLava>("MovingLava");
+        scene.AddChild<Lava>(older, "Surface").bounds = new Bounds(default, new Vector3(100f, 400f, 100f));
+        var handler = OrbFogHandler.Instance = scene.Add<OrbFogHandler>("OrbFog");
+        handler.sphere = scene.AddChild<FogSphere>(handler, "Sphere");
+        handler.sphere.currentSize = 100f;
+        handler.origins = new[] { scene.Add<FogSphereOrigin>("Origin0") };
+        scene.FlatFog(20f);
+        var monitor = new HazardMonitor(new ManualLogSource("test"));
+
+        Assert.Equal((HazardKind.Lava, HazardPhase.Moving), (Capture(monitor).Kind, Capture(monitor).Phase));
+        field.enabled = false;
+        PlayerLoop.RunFrame(1.1f);
+        Assert.Equal((HazardKind.Lava, HazardPhase.WaitingForTrigger), (Capture(monitor).Kind, Capture(monitor).Phase));
+        older.enabled = false;
+        PlayerLoop.RunFrame(1.1f);
+        Assert.Equal((HazardKind.Fog, HazardPhase.WaitingForTeam), (Capture(monitor).Kind, Capture(monitor).Phase));
+        handler.enabled = false;
+        PlayerLoop.RunFrame(1.1f);
+        Assert.Equal((HazardKind.Fog, HazardPhase.Moving), (Capture(monitor).Kind, Capture(monitor).Phase));
+        // Off the rising segments lava is not read at all.
+        field.enabled = true;
+        MapHandler.Instance.currentSegment = Segment.Beach;
+        Assert.Equal((HazardKind.Fog, HazardPhase.Moving), (Capture(monitor).Kind, Capture(monitor).Phase));
+    }
+
+    [Fact]
+    public void ASegmentChangeDropsCachedLookupsSoANewHazardIsFoundAtOnce()
+    {
+        using var scene = new Scene();
+        var map = scene.Map(Segment.Beach);
+        var monitor = new HazardMonitor(new ManualLogSource("test"));
+        Assert.Equal(HazardKind.None, Capture(monitor).Kind);
+        scene.FlatFog(20f);
+        PlayerLoop.RunFrame(0.1f);
+        // Nothing was found before, so the next lookup waits out its backoff.
+        Assert.Equal(HazardKind.None, Capture(monitor).Kind);
+        map.currentSegment = Segment.TheKiln;
+        Assert.Equal(HazardKind.Fog, Capture(monitor).Kind);
+    }
+
+    [Fact]
+    public void MasterClientTakesSyncedCountdownReadingsAsTheyAreAndALowerReadingResets()
+    {
+        using var scene = new Scene();
+        var field = scene.RisingField(RisingFieldType.Lava);
+        field.initialWaitTime = 60f;
+        field.secondsWaitedToStart = 10f;
+        PhotonNetwork.IsMasterClient = true;
+        var monitor = new HazardMonitor(new ManualLogSource("test"));
+        Assert.Equal(50d, Capture(monitor).Seconds);
+        PlayerLoop.RunFrame(2f);
+        Assert.Equal(50d, Capture(monitor).Seconds);
+
+        PhotonNetwork.IsMasterClient = false;
+        PlayerLoop.RunFrame(2f);
+        Assert.Equal(48d, Capture(monitor).Seconds!.Value, 3);
+        field.secondsWaitedToStart = 4f;
+        PlayerLoop.RunFrame(2f);
+        Assert.Equal(56d, Capture(monitor).Seconds!.Value, 3);
+    }
+}
+
+public class StatusFieldReaderTests
+{
+    private static (bool Read, double Clearance) Read(LavaRising field, Vector3 head)
+    {
+        bool read = new StatusFieldReader().TryRead(field, head, true, out _, out double clearance);
+        return (read, clearance);
+    }
+
+    private static GloomSafeZone Zone(Scene scene, float x, float radius, bool lit)
+    {
+        var zone = scene.Add<GloomSafeZone>("SafeZone");
+        zone.transform.position = new Vector3(x, 51f, 0f);
+        zone.statusProtectionRadius = radius;
+        zone._isLit = lit;
+        GloomSafeZone.ALL_GLOOM_SAFE_ZONES.Add(zone);
+        return zone;
+    }
+
+    [Fact]
+    public void TheNearestLitZoneGivesTheProtectionClearance()
+    {
+        using var scene = new Scene();
+        var field = scene.RisingField(RisingFieldType.Gloom);
+        var head = new Vector3(0f, 51f, 0f);
+        Assert.Equal((true, double.NegativeInfinity), Read(field, head));
+        Zone(scene, 1f, 50f, lit: false);
+        Zone(scene, 10f, 20f, lit: true);
+        Zone(scene, 3f, 2f, lit: true);
+        Assert.Equal((true, -1d), Read(field, head));
+    }
+
+    [Fact]
+    public void AnUnusableBoxOrAnUnreadableRadiusFailsTheRead()
+    {
+        using var scene = new Scene();
+        var field = scene.RisingField(RisingFieldType.Gloom);
+        var head = new Vector3(0f, 51f, 0f);
+        var zone = Zone(scene, 3f, float.NaN, lit: true);
+        Assert.False(Read(field, head).Read);
+        zone.statusProtectionRadius = 2f;
+        var volume = field.lava.GetComponentInChildren<StatusFieldBounds>();
+        volume.bounds = new Bounds(default, new Vector3(100f, 0f, 100f));
+        Assert.False(Read(field, head).Read);
+    }
+}
+
+public class PluginConfigTests
+{
+    [Fact]
+    public void AutoLanguageFollowsTheGameAndAnExplicitOneWins()
+    {
+        using var scene = new Scene();
+        var config = new PluginConfig(new ConfigFile(scene.ConfigPath, false), new ManualLogSource("test"));
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.Ukrainian;
+        Assert.Equal(HudLanguage.Ukrainian, config.ResolveLanguage());
+        LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.Russian;
+        Assert.Equal(HudLanguage.Russian, config.ResolveLanguage());
+        config.Language.Value = HudLanguagePreference.English;
+        Assert.Equal(HudLanguage.English, config.ResolveLanguage());
+    }
+
+    [Fact]
+    public void EachDistinctInvalidColourIsWarnedOnceAndTrimmedTextParses()
+    {
+        using var scene = new Scene();
+        var config = new PluginConfig(new ConfigFile(scene.ConfigPath, false), new ManualLogSource("test"));
+        var fallback = new Color(1f, 0.72f, 0.2f, 1f);
+        foreach (string text in new[] { "#12", "#12", "#XYZXYZ", "#XYZXYZ" })
+        {
+            config.WarningColor.Value = text;
+            Assert.Equal(fallback, config.CreateVisualSettings().WarningColor);
+        }
+        Assert.Equal(2, scene.Log.ToString().Split('\n').Count(line => line.Contains("Invalid HUD color")));
+        config.WarningColor.Value = " #00FF0080 ";
+        Assert.Equal(new Color(0f, 1f, 0f, 128f / 255f), config.CreateVisualSettings().WarningColor);
+    }
+
+    [Fact]
+    public void RevisionCountsChangesUntilDisposed()
+    {
+        using var scene = new Scene();
+        var config = new PluginConfig(new ConfigFile(scene.ConfigPath, false), new ManualLogSource("test"));
+        config.Scale.Value = 2f;
+        config.ShowFire.Value = false;
+        Assert.Equal(2, config.Revision);
+        config.Dispose();
+        config.Scale.Value = 1f;
+        Assert.Equal(2, config.Revision);
+    }
+}
+
+public class HudControllerTests
+{
+    private static readonly HudPresentation ThreeRows =
+        new(true, "FOG: 30.0 m", "ETA: 00:30", "FIRE: 01:30", HudTone.Safe, HudTone.Safe, HudTone.Safe);
+
+    private static HudVisualSettings Visual(HudAnchor anchor = HudAnchor.TopLeft, float scale = 1f, float fontSize = 20f)
+    {
+        var d = HudVisualSettings.Default;
+        return new HudVisualSettings(anchor, 30f, 40f, scale, fontSize, d.OutlineWidth, d.NeutralColor, d.SafeColor,
+            d.WarningColor, d.DangerColor, d.MutedColor, d.FireColor);
+    }
+
+    private static RectTransform Panel(Scene scene) => (RectTransform)scene.Gui.hudCanvas.transform.GetChild(0).GetChild(0);
+
+    [Fact]
+    public void OffsetsPushInwardFromTheAnchor()
+    {
+        using var scene = new Scene();
+        foreach (var (anchor, point, position, alignment) in new[]
+        {
+            (HudAnchor.TopLeft, new Vector2(0f, 1f), new Vector2(30f, -40f), TextAnchor.UpperLeft),
+            (HudAnchor.TopRight, new Vector2(1f, 1f), new Vector2(-30f, -40f), TextAnchor.UpperRight),
+            (HudAnchor.Center, new Vector2(0.5f, 0.5f), new Vector2(30f, -40f), TextAnchor.UpperCenter),
+            (HudAnchor.BottomLeft, new Vector2(0f, 0f), new Vector2(30f, 40f), TextAnchor.UpperLeft),
+        })
+        {
+            HudController.Apply(ThreeRows, Visual(anchor));
+            var panel = Panel(scene);
+            Assert.Equal((point, position), (panel.anchorMax, panel.anchoredPosition));
+            Assert.Equal(alignment, panel.GetComponent<VerticalLayoutGroup>().childAlignment);
+        }
+    }
+
+    [Fact]
+    public void ScaleAndFontSizeHaveFloorsAndEmptyRowsAreHidden()
+    {
+        using var scene = new Scene();
+        HudController.SetVisible(true);
+        HudController.Apply(new HudPresentation(true, "", "", "FIRE: 01:30", HudTone.Neutral, HudTone.Neutral, HudTone.Safe), Visual(scale: 0.02f, fontSize: 2f));
+        Assert.Equal(new Vector3(0.1f, 0.1f, 1f), Panel(scene).localScale);
+        // With the rows above it empty the fire row takes the full size.
+        Assert.Equal(("FIRE: 01:30", 8f), (scene.Shown, scene.Rows.Single().fontSize));
+        HudController.Apply(ThreeRows, Visual(scale: float.NaN, fontSize: float.NaN));
+        Assert.Equal(new Vector3(1f, 1f, 1f), Panel(scene).localScale);
+        Assert.Equal(20f, scene.Rows[0].fontSize);
+    }
+
+    [Fact]
+    public void PanelShowsOnlyWhenVisibleWithARowAndACanvas()
+    {
+        using var scene = new Scene();
+        HudController.Apply(ThreeRows, Visual());
+        Assert.Empty(scene.Rows);
+        HudController.SetVisible(true);
+        Assert.Equal(3, scene.Rows.Count);
+        HudController.Apply(new HudPresentation(true, "", "", "", HudTone.Neutral, HudTone.Neutral, HudTone.Neutral), Visual());
+        Assert.Empty(scene.Rows);
+
+        var canvas = scene.Gui.hudCanvas;
+        scene.Gui.hudCanvas = null!;
+        HudController.Apply(ThreeRows, Visual());
+        Assert.False(canvas.transform.GetChild(0).gameObject.activeSelf);
+        scene.Gui.hudCanvas = canvas;
+        HudController.Apply(ThreeRows, Visual());
+        Assert.Equal(3, scene.Rows.Count);
+    }
+}
+
+public class PluginUpdateTests
+{
+    [Fact]
+    public void LeavingGameplayHidesTheHudAndResetsItsState()
+    {
+        using var scene = new Scene();
+        var fire = MapHandler.CurrentCampfire = scene.Campfire(120f, 30f);
+        scene.Load();
+        scene.Run();
+        fire.Lit = false;
+        scene.Run();
+        Assert.Equal("FIRE: OUT", scene.Shown);
+        GameHandler.IsInGameplayScene = false;
+        scene.Run();
+        Assert.Empty(scene.Rows);
+        GameHandler.IsInGameplayScene = true;
+        scene.Run();
+        Assert.Empty(scene.Rows);
     }
 }
