@@ -50,7 +50,7 @@ namespace BepInEx
         {
             BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; }
@@ -87,7 +87,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string Section, string Key), string> _written = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath))
@@ -103,7 +103,6 @@ namespace BepInEx.Configuration
                         _written[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
                 }
             }
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

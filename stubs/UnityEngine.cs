@@ -268,7 +268,6 @@ namespace UnityEngine
     {
         public static void RunFrame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             MonoBehaviour[] behaviours = GameObject.Live.ToArray().SelectMany(g => g.Components).OfType<MonoBehaviour>().ToArray();
@@ -284,7 +283,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Screen
@@ -553,13 +551,7 @@ namespace UnityEngine
     {
         UpperLeft,
         UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        UpperRight
     }
 }
 

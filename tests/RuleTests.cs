@@ -201,7 +201,7 @@ public class PluginConfigTests
     public void AutoLanguageFollowsTheGameAndAnExplicitOneWins()
     {
         using var scene = new Scene();
-        var config = new PluginConfig(new ConfigFile(scene.ConfigPath, false), new ManualLogSource("test"));
+        var config = new PluginConfig(new ConfigFile(scene.ConfigPath), new ManualLogSource("test"));
         LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.Ukrainian;
         Assert.Equal(HudLanguage.Ukrainian, config.ResolveLanguage());
         LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.Russian;
@@ -214,7 +214,7 @@ public class PluginConfigTests
     public void EachDistinctInvalidColourIsWarnedOnceAndTrimmedTextParses()
     {
         using var scene = new Scene();
-        var config = new PluginConfig(new ConfigFile(scene.ConfigPath, false), new ManualLogSource("test"));
+        var config = new PluginConfig(new ConfigFile(scene.ConfigPath), new ManualLogSource("test"));
         var fallback = new Color(1f, 0.72f, 0.2f, 1f);
         foreach (string text in new[] { "#12", "#12", "#XYZXYZ", "#XYZXYZ" })
         {
@@ -230,7 +230,7 @@ public class PluginConfigTests
     public void RevisionCountsChangesUntilDisposed()
     {
         using var scene = new Scene();
-        var config = new PluginConfig(new ConfigFile(scene.ConfigPath, false), new ManualLogSource("test"));
+        var config = new PluginConfig(new ConfigFile(scene.ConfigPath), new ManualLogSource("test"));
         config.Scale.Value = 2f;
         config.ShowFire.Value = false;
         Assert.Equal(2, config.Revision);
