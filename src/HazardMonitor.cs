@@ -640,8 +640,6 @@ namespace PeakFogDistance
                 double remaining = Math.Max(
                     0d,
                     risingField.initialWaitTime - estimatedWaited);
-                // Speed comes from the height left over the travel time left; with 200 units left
-                // and 40 seconds left the surface rises at 5 per second.
                 HazardPhase waitingPhase = HazardMath.CountdownPaused(hazardKind, readyToStart)
                     ? HazardPhase.Paused
                     : HazardPhase.Countdown;
@@ -722,6 +720,8 @@ namespace PeakFogDistance
                     false);
             }
 
+            // Speed comes from the height left over the travel time left; with 200 units left
+            // and 40 seconds left the surface rises at 5 per second.
             float travelRemaining = Mathf.Max(0f, risingField.travelTime - risingField.timeTraveled);
             float verticalDistance = risingField.topTransform.position.y - ascendingSurface.position.y;
             // Near the end of travel the speed is set to zero instead of dividing by a near-zero
@@ -764,6 +764,7 @@ namespace PeakFogDistance
 
         private static bool IsFogDisabledForCurrentOrigin(OrbFogHandler handler)
         {
+            // A missing origins field or unreadable array leaves fog enabled.
             if (OrbFogOriginsField == null)
             {
                 return false;
@@ -778,7 +779,6 @@ namespace PeakFogDistance
             // A current origin index outside the origins array counts as fog disabled.
             if (index < 0 || index >= origins.Length)
             {
-                // A missing origins field or unreadable array leaves fog enabled.
                 return true;
             }
 
