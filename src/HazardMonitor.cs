@@ -358,7 +358,7 @@ namespace PeakFogDistance
                 clearanceMeters,
                 appliesStatus,
                 handler.speed,
-                Math.Max(0d, fogRadius - 30d),
+                Math.Max(0d, fogRadius - HazardMath.SphereStopRadius),
                 false);
         }
 
