@@ -525,7 +525,7 @@ namespace PeakFogDistance
 
         private HazardState CaptureRisingLava(Character character)
         {
-            Vector3 feet = character.Center;
+            Vector3 center = character.Center;
             LavaRising risingField = _risingLava;
             if (risingField == null || !risingField.isActiveAndEnabled || risingField.lava == null)
             {
@@ -541,8 +541,8 @@ namespace PeakFogDistance
             bool isGloom = hazardKind == HazardKind.Gloom;
             bool usesStatusField = isGloom || hazardKind == HazardKind.LostSouls;
             // Gloom and lost-soul fields are measured at the head against the live status volume;
-            // lava is measured at the feet against its surface.
-            Vector3 statusPosition = usesStatusField ? character.Head : feet;
+            // lava is measured from the body center against its surface.
+            Vector3 statusPosition = usesStatusField ? character.Head : center;
             double statusEntryTime = double.NegativeInfinity;
             Bounds? hazardBounds = usesStatusField
                 ? (_statusFieldReader.TryRead(risingField, statusPosition, isGloom, out Bounds liveBounds, out statusEntryTime)
@@ -560,7 +560,7 @@ namespace PeakFogDistance
                     ? surfaceLava.transform.position.y
                     : ascendingSurface.position.y;
             double ascendingClearance = HazardMath.RisingClearance(
-                feet.y,
+                center.y,
                 statusPosition.y,
                 ascendingSurfaceY,
                 usesStatusField);
