@@ -121,7 +121,6 @@ internal static class HudController
 
     internal static void Apply(HudPresentation presentation, HudVisualSettings settings)
     {
-        bool geometryChanged = false;
         // Stored before the canvas check so a later SetVisible call still sees the latest
         // requested visibility when no canvas exists yet.
         presentationVisible = presentation.Visible;
@@ -136,8 +135,7 @@ internal static class HudController
         bool hasFire = !string.IsNullOrEmpty(presentation.FireText);
         // Every step uses non-short-circuit | so each one runs even after an earlier step reports
         // a change; switching to || would skip later rows and style updates.
-        geometryChanged = false
-            | UpdateSafeAreaIfNeeded()
+        bool geometryChanged = UpdateSafeAreaIfNeeded()
             | ApplyVisualSettings(settings, hasPrimary, hasSecondary)
             | ApplyGameTextStyle()
             | ApplyTextEffects(settings.OutlineWidth)
