@@ -547,7 +547,7 @@ namespace PeakFogDistance
             Bounds? hazardBounds = usesStatusField
                 ? (_statusFieldReader.TryRead(risingField, statusPosition, isGloom, out Bounds liveBounds, out statusEntryTime)
                     ? liveBounds
-                    : (Bounds?)null)
+                    : null)
                 : GetRisingFieldBounds(risingField);
             bool hasHazardBounds = hazardBounds.HasValue;
             bool outsideHazardFootprint = hasHazardBounds
@@ -1219,7 +1219,7 @@ namespace PeakFogDistance
             }
 
             Bounds bounds = renderer.bounds;
-            return bounds.size.sqrMagnitude > 0f ? bounds : (Bounds?)null;
+            return bounds.size.sqrMagnitude > 0f ? bounds : null;
         }
 
         private float EstimateLavaWaited(
